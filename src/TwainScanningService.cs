@@ -545,8 +545,12 @@ namespace Leadtools.Services.Twain
             if (!System.IO.Directory.Exists(sessionData.Dir))
                 System.IO.Directory.CreateDirectory(sessionData.Dir);
 
-            // With two pages already listed, this gives Dir\3.png.
-            string fileName = Path.Combine(sessionData.Dir, (sessionData.FilesList.Count + 1).ToString()) + sessionData.Ext;
+            // With two pages already listed, this gives Dir\3.png. After a delete the later pages
+            // keep their names, so the number goes up past any name that a listed page uses.
+            int number = sessionData.FilesList.Count + 1;
+            string fileName = Path.Combine(sessionData.Dir, number.ToString()) + sessionData.Ext;
+            while (sessionData.FilesList.Contains(fileName))
+                fileName = Path.Combine(sessionData.Dir, (++number).ToString()) + sessionData.Ext;
 
             if (!data.Abort)
             {
