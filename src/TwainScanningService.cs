@@ -216,6 +216,9 @@ namespace Leadtools.Services.Twain
                 }
                 catch (TwainException ex)
                 {
+                    // A session whose Startup failed is dropped, so Start and the other methods
+                    // see no Twain session.
+                    data.Session = null;
                     data.LastErrorCode = (int)ex.Code;
                     data.LastErrorMessage = ex.Message;
                 }
@@ -1036,6 +1039,11 @@ namespace Leadtools.Services.Twain
                     BeginImageProcessing(this, args);
                     isCanceled = args.IsCanceled;
                 }
+
+                // Cancelling at Begin returns null before the page is loaded, and End is not
+                // raised.
+                if (isCanceled)
+                    return null;
 
                 // Load the page and perform the command
                 using (RasterCodecs codecs = CreateRasterCodecs(id, userData))

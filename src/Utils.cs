@@ -59,8 +59,8 @@ namespace Leadtools.Services.Twain
          }
 
          // Runs after the DPI fix so the fit test uses the corrected size. An image already inside
-         // the box is never enlarged.
-         if ((width == 0 && height == 0) || (image.ImageWidth <= width && image.ImageHeight <= height))
+         // the box, where a zero dimension sets no bound, is never enlarged.
+         if ((width == 0 && height == 0) || ((width == 0 || image.ImageWidth <= width) && (height == 0 || image.ImageHeight <= height)))
          {
             return;
          }
@@ -81,7 +81,7 @@ namespace Leadtools.Services.Twain
 
          LeadRect newRect = new LeadRect(0, 0, newWidth, newHeight);
          // Fits the image inside the requested box while keeping its aspect ratio.
-         newRect = RasterImage.CalculatePaintModeRectangle(image.ImageWidth, image.ImageHeight, newRect, RasterPaintSizeMode.Stretch, RasterPaintAlignMode.Near, RasterPaintAlignMode.Near);
+         newRect = RasterImage.CalculatePaintModeRectangle(image.ImageWidth, image.ImageHeight, newRect, RasterPaintSizeMode.FitAlways, RasterPaintAlignMode.Near, RasterPaintAlignMode.Near);
 
          SizeCommand command2 = new SizeCommand(newRect.Width, newRect.Height, sizeFlags);
          command2.Run(image);
@@ -170,24 +170,28 @@ namespace Leadtools.Services.Twain
          string key = @"SOFTWARE\Classes\" + name;
          string myLocation = Assembly.GetEntryAssembly().Location;
 
-         var subKey = Registry.LocalMachine.CreateSubKey(key);
-         // The "URL:" default value and the empty "URL Protocol" value mark the key as a link
-         // protocol handler.
-         subKey.SetValue("", "URL:Run " + name);
-         subKey.SetValue("URL Protocol", "");
+         using (var subKey = Registry.LocalMachine.CreateSubKey(key))
+         {
+            // The "URL:" default value and the empty "URL Protocol" value mark the key as a link
+            // protocol handler.
+            subKey.SetValue("", "URL:Run " + name);
+            subKey.SetValue("URL Protocol", "");
 
-         var defaultIcon = subKey.CreateSubKey("DefaultIcon");
-         
-         // Icon taken from resource index 1 of the entry executable.
-         defaultIcon.SetValue("", string.Format("\"{0}\",1", myLocation));
+            using (var defaultIcon = subKey.CreateSubKey("DefaultIcon"))
+            {
+               // Icon taken from resource index 1 of the entry executable.
+               defaultIcon.SetValue("", string.Format("\"{0}\",1", myLocation));
+            }
 
-         var shell = subKey.CreateSubKey("shell");
-         var open = shell.CreateSubKey("open");
-         var command = open.CreateSubKey("command");
-
-         // %1 receives the full link the page opened. The quotes keep paths and links with spaces
-         // intact.
-         command.SetValue("", string.Format("\"{0}\" \"%1\"", myLocation));
+            using (var shell = subKey.CreateSubKey("shell"))
+            using (var open = shell.CreateSubKey("open"))
+            using (var command = open.CreateSubKey("command"))
+            {
+               // %1 receives the full link the page opened. The quotes keep paths and links with
+               // spaces intact.
+               command.SetValue("", string.Format("\"{0}\" \"%1\"", myLocation));
+            }
+         }
       }
 
       /// <summary>

@@ -25,7 +25,7 @@ namespace Leadtools
 
    public enum RasterPaintSizeMode
    {
-      Stretch
+      FitAlways
    }
 
    public enum RasterPaintAlignMode
@@ -86,12 +86,13 @@ namespace Leadtools
       }
 
       /// <summary>
-      /// Stretch fills the destination whatever the image's own size, so the destination is the
-      /// answer.
+      /// FitAlways scales the image, up or down, to the largest size inside the destination that
+      /// keeps its aspect ratio, placed at the destination's top left (Near).
       /// </summary>
       public static LeadRect CalculatePaintModeRectangle(int imageWidth, int imageHeight, LeadRect destination, RasterPaintSizeMode sizeMode, RasterPaintAlignMode horizontalAlign, RasterPaintAlignMode verticalAlign)
       {
-         return destination;
+         double scale = Math.Min((double)destination.Width / imageWidth, (double)destination.Height / imageHeight);
+         return new LeadRect(destination.X, destination.Y, Math.Max(1, (int)Math.Round(imageWidth * scale)), Math.Max(1, (int)Math.Round(imageHeight * scale)));
       }
 
       internal void Replace(Bitmap bitmap)

@@ -205,6 +205,17 @@ namespace Leadtools.Services.Twain.Tests
             Assert.Equal(new Size(4, 3), image.Size);
          using (Bitmap page = _client.Page(id, 2).Image)
             Assert.Equal(new Size(10, 6), page.Size);
+
+         EventHandler<ImageProcessingEventArgs> cancel = (sender, e) => e.IsCanceled = true;
+         _fixture.Service.BeginImageProcessing += cancel;
+         try
+         {
+            Assert.Empty(_client.Preview(id, 2, "{\"width\":4,\"height\":3}").Body);
+         }
+         finally
+         {
+            _fixture.Service.BeginImageProcessing -= cancel;
+         }
       }
 
       [Fact]

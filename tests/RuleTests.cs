@@ -43,7 +43,8 @@ namespace Leadtools.Services.Twain.Tests
          Assert.Equal(new Size(20, 10), Sized(20, 0));
          Assert.Equal(new Size(10, 5), Sized(0, 5));
          Assert.Equal(new Size(40, 20), Sized(50, 50));
-         Assert.Equal(new Size(10, 30), Sized(10, 30));
+         Assert.Equal(new Size(40, 20), Sized(50, 0));
+         Assert.Equal(new Size(10, 5), Sized(10, 30));
 
          // 200x100 DPI: the height is stretched to the higher resolution first.
          string unequal = _client.Scan("B");

@@ -164,10 +164,19 @@ namespace Leadtools.Services.Twain.Internal
       {
          Array.ItemType = (int)twainArrayCapability.ItemType;
 
-         // Unlike enumeration and one-value, frames here go through ToString rather than JSON.
+         // As in enumeration and one-value, frames are sent as JSON.
          for (int i = 0; i < twainArrayCapability.Count; i++)
          {
-            Array.Values.Add(twainArrayCapability.GetValue(i).ToString());
+            if (twainArrayCapability.ItemType != TwainItemType.Frame)
+            {
+               Array.Values.Add(twainArrayCapability.GetValue(i).ToString());
+            }
+            else
+            {
+               JavaScriptSerializer jss = new JavaScriptSerializer();
+               TwainFrame value = (TwainFrame)twainArrayCapability.GetValue(i);
+               Array.Values.Add(jss.Serialize(value));
+            }
          }
       }
    }
