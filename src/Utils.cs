@@ -60,7 +60,7 @@ namespace Leadtools.Services.Twain
 
          // Runs after the DPI fix so the fit test uses the corrected size. An image already inside
          // the box, where a zero dimension sets no bound, is never enlarged.
-         if ((width == 0 && height == 0) || ((width == 0 || image.ImageWidth <= width) && (height == 0 || image.ImageHeight <= height)))
+         if ((width == 0 || image.ImageWidth <= width) && (height == 0 || image.ImageHeight <= height))
          {
             return;
          }
