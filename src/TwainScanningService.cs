@@ -411,10 +411,9 @@ namespace Leadtools.Services.Twain
                 TwainSession session = data.Session;
                 if (session != null)
                 {
-                    TwainSourceInformation[] rc = null;
                     try
                     {
-                        rc = session.QuerySourceInformation();
+                        return session.QuerySourceInformation();
                     }
                     catch (TwainException ex)
                     {
@@ -422,7 +421,6 @@ namespace Leadtools.Services.Twain
                         data.LastErrorMessage = ex.Message;
                         return null;
                     }
-                    return rc;
                 }
             }
             return null;
@@ -490,19 +488,19 @@ namespace Leadtools.Services.Twain
         private void AcquirePage(Object data)
         {
             // data must be a SessionData.
-            var c = data as SessionData;
+            var sessionData = data as SessionData;
             TwainSession session = null;
             try
             {
-                var flags = c.UserInterfaceFlags;
-                session = c.Session;
+                var flags = sessionData.UserInterfaceFlags;
+                session = sessionData.Session;
                 if (session != null)
                 {
                     // The lambda carries the session into the per-page handler. It is kept in ev
                     // so the same delegate can be unsubscribed.
                     var ev = new EventHandler<TwainAcquirePageEventArgs>((sender, e) =>
                     {
-                        Session_AcquirePage(sender, e, c);
+                        Session_AcquirePage(sender, e, sessionData);
                     });
                     try
                     {
@@ -514,21 +512,21 @@ namespace Leadtools.Services.Twain
                     {
                         // Runs even when Acquire throws, so the session never stays marked as
                         // scanning and a leftover Abort cannot cancel the next scan.
-                        c.IsScanning = false;
-                        c.Abort = false;
+                        sessionData.IsScanning = false;
+                        sessionData.Abort = false;
                         session.AcquirePage -= ev;
                     }
                 }
                 else
-                    c.IsScanning = false;
+                    sessionData.IsScanning = false;
 
             }
             catch (TwainException ex)
             {
                 // Twain failures are stored for GetStatus instead of being thrown. Other
                 // exceptions propagate.
-                c.LastErrorCode = (int)ex.Code;
-                c.LastErrorMessage = ex.Message;
+                sessionData.LastErrorCode = (int)ex.Code;
+                sessionData.LastErrorMessage = ex.Message;
             }
         }
 
@@ -542,24 +540,22 @@ namespace Leadtools.Services.Twain
                 return;
             }
 
-            TwainSession session = (TwainSession)sender;
-
-            SaveData sessionData = data.SaveData;
-            if (!System.IO.Directory.Exists(sessionData.Dir))
-                System.IO.Directory.CreateDirectory(sessionData.Dir);
+            SaveData saveData = data.SaveData;
+            if (!System.IO.Directory.Exists(saveData.Dir))
+                System.IO.Directory.CreateDirectory(saveData.Dir);
 
             // With two pages already listed, this gives Dir\3.png. After a delete the later pages
             // keep their names, so the number goes up past any name that a listed page uses.
-            int number = sessionData.FilesList.Count + 1;
-            string fileName = Path.Combine(sessionData.Dir, number.ToString()) + sessionData.Ext;
-            while (sessionData.FilesList.Contains(fileName))
-                fileName = Path.Combine(sessionData.Dir, (++number).ToString()) + sessionData.Ext;
+            int number = saveData.FilesList.Count + 1;
+            string fileName = Path.Combine(saveData.Dir, number.ToString()) + saveData.Ext;
+            while (saveData.FilesList.Contains(fileName))
+                fileName = Path.Combine(saveData.Dir, (++number).ToString()) + saveData.Ext;
 
             if (!data.Abort)
             {
                 SaveImage(data.Id, e.Image, fileName, RasterImageFormat.Png, 0, null);
                 // Added only after the save returns, so every list entry names a written file.
-                sessionData.FilesList.Add(fileName);
+                saveData.FilesList.Add(fileName);
             }
             // The service owns each acquired page image and releases it once the file is saved.
             e.Image.Dispose();
@@ -735,7 +731,7 @@ namespace Leadtools.Services.Twain
         /// <param name="data">Session data.</param>
         private void Close(SessionData data)
         {
-            SaveData sessionData = data.SaveData;
+            SaveData saveData = data.SaveData;
 
             // A scan in progress is only flagged to stop at its next page.
             if (data.IsScanning)
@@ -745,21 +741,21 @@ namespace Leadtools.Services.Twain
             data.LastErrorMessage = string.Empty;
             data.SourceName = string.Empty;
 
-            sessionData.FilesList.Clear();
+            saveData.FilesList.Clear();
 
             // Removes the session directory and all its contents. Session_AcquirePage recreates it
             // when a later scan saves a page.
-            if (!string.IsNullOrEmpty(sessionData.Dir))
-                if (System.IO.Directory.Exists(sessionData.Dir))
+            if (!string.IsNullOrEmpty(saveData.Dir))
+                if (System.IO.Directory.Exists(saveData.Dir))
                 {
-                    DirectoryInfo directoryInfo = new DirectoryInfo(sessionData.Dir);
+                    DirectoryInfo directoryInfo = new DirectoryInfo(saveData.Dir);
                     foreach (FileInfo file in directoryInfo.GetFiles())
                         file.Delete();
 
                     foreach (DirectoryInfo subDirectory in directoryInfo.GetDirectories())
                         subDirectory.Delete(true);
 
-                    System.IO.Directory.Delete(sessionData.Dir, true);
+                    System.IO.Directory.Delete(saveData.Dir, true);
                 }
 
             if (!data.Closed)
@@ -849,7 +845,7 @@ namespace Leadtools.Services.Twain
         }
 
 
-        #region IDsposable
+        #region IDisposable
         /// <summary>
         /// Releases the resoures of the TwainScanningService.
         /// </summary>
@@ -1076,7 +1072,7 @@ namespace Leadtools.Services.Twain
                                 
                                 // Needs a current WCF web operation to set the response headers.
                                 WebOperationContext.Current.OutgoingResponse.ContentType = RasterCodecs.GetMimeType(format);
-                                WebOperationContext.Current.OutgoingResponse.ContentLength = (long)outStream.Length;
+                                WebOperationContext.Current.OutgoingResponse.ContentLength = outStream.Length;
                                 
                                 outStream.Position = 0;
                             }
