@@ -8,7 +8,7 @@ using Xunit;
 namespace Leadtools.Services.Twain.Tests
 {
    /// <summary>
-   /// The rules that the jobs rest on, seen over HTTP as a web page sees them.
+   /// The rules that the service's operations rest on, seen over HTTP as a web page sees them.
    /// </summary>
    [Collection("service")]
    public class RuleTests

@@ -13,15 +13,16 @@ using Xunit;
 namespace Leadtools.Services.Twain.Tests
 {
    /// <summary>
-   /// One test a job of ../shared/JOBS.md, through the start program's hosting code.
+   /// One test for each thing that a web page or the embedding program does with the service,
+   /// through the start program's hosting code.
    /// </summary>
    [Collection("service")]
-   public class JobTests
+   public class ServiceTests
    {
       readonly ServiceFixture _fixture;
       readonly Client _client;
 
-      public JobTests(ServiceFixture fixture)
+      public ServiceTests(ServiceFixture fixture)
       {
          _fixture = fixture;
          _client = fixture.Client;
